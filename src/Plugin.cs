@@ -82,16 +82,22 @@ namespace cylafen
             }
             if (extra == Vector3.zero) return;
 
+            Displace(__instance, extra);
+        }
+
+        // Also moves the player in and out of the TestArena.
+        internal static void Displace(GorillaLocomotion.Player player, Vector3 extra)
+        {
             // Move the body by the extra distance.
-            __instance.transform.position += extra;
+            player.transform.position += extra;
 
             // Slide the recorded points by the same amount so the next frame sees a consistent move.
-            __instance.lastLeftHandPosition += extra;
-            __instance.lastRightHandPosition += extra;
-            __instance.lastHeadPosition += extra;
-            __instance.lastPosition += extra;
-            __instance.leftHandFollower.position += extra;
-            __instance.rightHandFollower.position += extra;
+            player.lastLeftHandPosition += extra;
+            player.lastRightHandPosition += extra;
+            player.lastHeadPosition += extra;
+            player.lastPosition += extra;
+            player.leftHandFollower.position += extra;
+            player.rightHandFollower.position += extra;
         }
     }
 
