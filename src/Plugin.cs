@@ -27,7 +27,7 @@ namespace cylafen
         // The position change over this Update is the move that was just made.
         static void Postfix(GorillaLocomotion.Player __instance, Vector3 __state)
         {
-            float dt = UnityEngine.Time.deltaTime;
+            float dt = Time.deltaTime;
             // A zero or negative frame time would divide by zero in the speed below.
             if (dt <= 0f) return;
 
@@ -506,11 +506,11 @@ namespace cylafen
             Instance = this;
 
             // Hide this object from the editor/hierarchy.
-            base.gameObject.hideFlags = HideFlags.HideAndDontSave;
+            gameObject.hideFlags = HideFlags.HideAndDontSave;
 
             // Settings go to the file only when a slider is released (see DebugOverlay.OnGUI),
             // not on every value change.
-            base.Config.SaveOnConfigSet = false;
+            Config.SaveOnConfigSet = false;
 
             SwingMin = Config.Bind("Walk", "SwingMin", 0.6f, "Hand speed (m/s) below which waving gives no bonus.");
             SwingMax = Config.Bind("Walk", "SwingMax", 2.0f, "Hand speed (m/s) at which the walk bonus reaches its cap.");
@@ -569,15 +569,15 @@ namespace cylafen
             }
 
             // The overlay window is always drawn; the readout appears once debug mode is on (F3).
-            base.gameObject.AddComponent<DebugOverlay>();
-            base.gameObject.AddComponent<TestArena>();
+            gameObject.AddComponent<DebugOverlay>();
+            gameObject.AddComponent<TestArena>();
             Logger.LogInfo("Plugin cylafen is loaded!");
         }
 
         private void OnApplicationQuit()
         {
             // Write to disk and account for any values not saved yet.
-            base.Config.Save();
+            Config.Save();
         }
 
         private void OnDisable()
