@@ -70,10 +70,9 @@ namespace cylafen
             // Sweep with the head's sphere, so walls stop the extra distance.
             RaycastHit hit;
             var head = __instance.headCollider;
-            float radius = head.radius;
             // The cast starts at the head and runs 0.01 past the extra distance, against the same
             // layers locomotion collides with.
-            if (Physics.SphereCast(head.transform.position, radius, extra.normalized, out hit,
+            if (Physics.SphereCast(head.transform.position, head.radius, extra.normalized, out hit,
                                    extra.magnitude + 0.01f, __instance.locomotionEnabledLayers.value))
             {
                 // Stops 0.01 short of the hit so the body isn't placed against the surface. Max
