@@ -101,10 +101,7 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
+    public class Behaviour : Component { }
 
     public class MonoBehaviour : Behaviour { }
 
@@ -242,7 +239,7 @@ namespace UnityEngine
             GUILayout.clickValue = value;
         }
 
-        // Sets Time, calls Update on every enabled behaviour of an active object, then LateUpdate,
+        // Sets Time, calls Update on every behaviour of an active object, then LateUpdate,
         // then OnGUI.
         public static void Frame(float dt)
         {
@@ -261,7 +258,7 @@ namespace UnityEngine
         {
             foreach (var go in GameObject.all.ToArray())
                 foreach (var c in go.components.ToArray())
-                    if (go.activeSelf && !c.destroyed && c is Behaviour b && b.enabled) Send(c, message);
+                    if (go.activeSelf && !c.destroyed && c is Behaviour) Send(c, message);
         }
 
         // Unity's message methods are private and may sit on a base class.
